@@ -14,7 +14,7 @@ namespace BigPlatformLauncher.MultiPlatform
  public static class Bootstrap
  {
   static SwitchPanel panel;
-  public static void Attach(object controller){}
+  public static void Attach(object controller){panel=new SwitchPanel(controller);panel.Show();}
   public static void Detach(){if(panel!=null){panel.Dispose();panel=null;}}
   public static string WindowArguments(string arguments)=>arguments;
  }

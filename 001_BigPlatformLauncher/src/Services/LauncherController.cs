@@ -578,7 +578,7 @@ namespace BigPlatformLauncher.Services
         /// On any failure, a target this method started is killed and the source is restored; the
         /// exception is logged and shown, never rethrown.
         /// </summary>
-        private async Task ExecuteRouteCoreCoreAsync(RouteConfiguration route)
+        internal async Task ExecuteRouteCoreCoreAsync(RouteConfiguration route)
         {
             // Captured once so that every step of this switch uses the same configuration.
             RootConfiguration configuration = GetConfiguration();

@@ -436,8 +436,8 @@ namespace BigPlatformLauncher.Services
         }
 
         /// <summary>
-        /// Seals the session even when it is not the one currently bound, and returns true whenever
-        /// the caller is a live editor process.
+        /// Seals the given session even when it is not the one currently bound, and returns true only
+        /// when the bound session was cleared.
         /// </summary>
         internal bool TryUnregisterEditor(string appId, int processId, string editorSessionId)
         {
@@ -467,8 +467,9 @@ namespace BigPlatformLauncher.Services
                     program.State = "未运行";
                     program.LastError = null;
                     program.EditorSessionId = null;
+                    return true;
                 }
-                return true;
+                return false;
             }
         }
     }
