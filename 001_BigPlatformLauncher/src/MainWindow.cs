@@ -51,7 +51,10 @@ namespace BigPlatformLauncher
             AddButton(buttons, "启动/激活", () => RunForProgram(_controller.ActivateOrStartApplicationAsync));
             AddButton(buttons, "重新启动", () => RunForProgram(_controller.RestartApplicationAsync));
             AddButton(buttons, "强制关闭", () => RunForProgram(_controller.StopApplicationAsync));
-            AddButton(buttons, "执行切换", RunSelectedRoute);
+            AddButton(buttons, "执行切换", () => RunForSelected(
+                (_routeGrid.SelectedItem as RouteStatusRow)?.Id,
+                "请先选择一条切换规则",
+                _controller.ExecuteRouteFromManagementAsync));
             AddButton(buttons, "重新加载配置", () =>
             {
                 _controller.ReloadConfiguration();
@@ -128,12 +131,8 @@ namespace BigPlatformLauncher
             IntPtr handle = new WindowInteropHelper(this).Handle;
             _hwndSource = HwndSource.FromHwnd(handle);
             _hwndSource.AddHook(WindowHook);
-            // F10 belongs to the switch panel; without the hotkey the window is still reachable
-            // while it is shown.
-            if (!NativeMethods.RegisterHotKey(handle, HotKeyId, NativeMethods.ModControl | NativeMethods.ModAlt, VirtualKeyF11))
-            {
-                SetStatus("Ctrl + Alt + F11 热键注册失败");
-            }
+            // F10 belongs to the switch panel.
+            NativeMethods.RegisterHotKey(handle, HotKeyId, NativeMethods.ModControl | NativeMethods.ModAlt, VirtualKeyF11);
         }
 
         protected override void OnClosing(CancelEventArgs e)
@@ -205,41 +204,30 @@ namespace BigPlatformLauncher
             grid.SelectedItem = rows.FirstOrDefault(row => selectedId != null && idOf(row) == selectedId);
         }
 
-        private async void RunForProgram(Func<string, Task> action)
+        private void RunForProgram(Func<string, Task> action)
         {
-            var row = _programGrid.SelectedItem as ProgramStatusRow;
-            if (row == null)
+            RunForSelected((_programGrid.SelectedItem as ProgramStatusRow)?.Id, "请先选择一个程序", action);
+        }
+
+        /// <summary>
+        /// Without a selected row only the status line speaks; a failure the controller did not
+        /// report itself is shown instead of ending the launcher from an async handler.
+        /// </summary>
+        private async void RunForSelected(string selectedId, string nothingSelected, Func<string, Task> action)
+        {
+            if (selectedId == null)
             {
-                SetStatus("请先选择一个程序");
+                SetStatus(nothingSelected);
                 return;
             }
 
             try
             {
-                await action(row.Id);
+                await action(selectedId);
             }
             catch (Exception exception)
             {
                 ShowManagement("操作失败：" + exception.Message);
-            }
-        }
-
-        private async void RunSelectedRoute()
-        {
-            var row = _routeGrid.SelectedItem as RouteStatusRow;
-            if (row == null)
-            {
-                SetStatus("请先选择一条切换规则");
-                return;
-            }
-
-            try
-            {
-                await _controller.ExecuteRouteFromManagementAsync(row.Id);
-            }
-            catch (Exception exception)
-            {
-                ShowManagement("切换失败：" + exception.Message);
             }
         }
 
