@@ -22,7 +22,8 @@ namespace BigPlatformLauncher.Tests
         public ProgramRegistryTests()
         {
             Directory.CreateDirectory(_directory);
-            _registry = new ProgramRegistry(new FileLogger(Path.Combine(_directory, "logs")));
+            // Exits are logged on the process's own thread, so the logs stay out of the folder Dispose deletes.
+            _registry = new ProgramRegistry(new FileLogger(Path.Combine(Path.GetTempPath(), "bpl-registry-logs")));
             _registry.UpdateConfigurations(new[] { _application });
         }
 
