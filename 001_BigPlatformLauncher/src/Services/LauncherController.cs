@@ -21,8 +21,8 @@ namespace BigPlatformLauncher.Services
         private MainWindow _mainWindow;
         private NamedPipeServer _pipeServer;
         /// <summary>
-        /// Nonzero while a switch, start, restart or close-all owns the launcher; set only through
-        /// TryReserveTransition and cleared only in FinishTransition.
+        /// Nonzero while a switch, start, restart, stop or close-all owns the launcher; set only
+        /// through TryReserveTransition and cleared only in FinishTransition.
         /// </summary>
         private int _transitionActive;
         /// <summary>
@@ -257,9 +257,8 @@ namespace BigPlatformLauncher.Services
 
         public async Task StopApplicationAsync(string appId)
         {
-            // Only checks the flag without reserving, so a transition that starts right after this
-            // check can run alongside the stop.
-            if (Volatile.Read(ref _transitionActive) != 0)
+            // Reserves the launcher like a transition, so no switch can start while the stop runs.
+            if (!TryReserveTransition())
             {
                 ShowManagement("切换进行中，暂时不能关闭程序");
                 return;
@@ -269,6 +268,7 @@ namespace BigPlatformLauncher.Services
             Process process = _registry.GetRunningProcess(appId);
             if (application == null || process == null)
             {
+                FinishTransition();
                 SetStatus("程序未运行：" + appId);
                 return;
             }
@@ -282,6 +282,10 @@ namespace BigPlatformLauncher.Services
             {
                 _logger.Error("关闭程序 " + appId + " 失败", exception);
                 ShowManagement("关闭失败：" + exception.Message);
+            }
+            finally
+            {
+                FinishTransition();
             }
         }
 

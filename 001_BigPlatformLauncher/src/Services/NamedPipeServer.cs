@@ -67,8 +67,9 @@ namespace BigPlatformLauncher.Services
                     // Clearing the local hands ownership to HandleClient, so the catch blocks
                     // below never dispose a stream that is already being served.
                     server = null;
-                    // Not awaited, so a slow client does not hold up accepting the next one.
-                    Task.Run(() => HandleClient(connectedServer), cancellationToken);
+                    // Not awaited, so a slow client does not hold up accepting the next one; not
+                    // cancellable either, so a connected stream always reaches HandleClient.
+                    Task.Run(() => HandleClient(connectedServer));
                 }
                 catch (OperationCanceledException)
                 {

@@ -85,6 +85,8 @@ namespace BigPlatformLauncher.Services
                     var discoveredHandle = NativeMethods.FindProcessWindow(process);
                     if (discoveredHandle != IntPtr.Zero) program.WindowHandle = discoveredHandle;
                     program.State = program.IsReady ? "运行中" : "启动中";
+                    // The entry keeps its own object for this PID, so a second one is released here.
+                    if (!ReferenceEquals(program.Process, process)) process.Dispose();
                     return program;
                 }
 
@@ -253,7 +255,9 @@ namespace BigPlatformLauncher.Services
                     var path = pathResolver(configuration);
                     if (string.IsNullOrWhiteSpace(path)) continue;
                     var imageName = Path.GetFileNameWithoutExtension(path);
-                    foreach (var process in Process.GetProcessesByName(imageName))
+                    var processes = Process.GetProcessesByName(imageName);
+                    Process attached = null;
+                    foreach (var process in processes)
                     {
                         try
                         {
@@ -263,6 +267,7 @@ namespace BigPlatformLauncher.Services
                             // and so does not match.
                             if (string.Equals(Path.GetFullPath(processPath), Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase))
                             {
+                                attached = process;
                                 AttachProcess(configuration, process, false);
                                 // Only the first matching process is attached for each
                                 // configuration.
@@ -271,11 +276,13 @@ namespace BigPlatformLauncher.Services
                         }
                         catch
                         {
-                            // Processes that throw are disposed; those that simply did not match
-                            // are left undisposed.
                             process.Dispose();
                         }
                     }
+
+                    // Every other process object of the scan is released; AttachProcess keeps or
+                    // releases the attached one.
+                    foreach (var process in processes) if (process != attached) process.Dispose();
                 }
                 catch (Exception ex)
                 {
@@ -415,6 +422,25 @@ namespace BigPlatformLauncher.Services
             }
         }
 
+        /// <summary>
+        /// Checks a process looked up only for this check and releases it; a process that has
+        /// already exited is no editor process.
+        /// </summary>
+        private static bool IsUnityEditorSessionProcess(int processId)
+        {
+            try
+            {
+                using (var process = Process.GetProcessById(processId))
+                {
+                    return IsUnityEditorSessionProcess(process, processId);
+                }
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
+        }
+
         internal ManagedProgram RegisterEditorSession(ApplicationConfiguration configuration, int processId, bool ready, string editorSessionId)
         {
             // Without a session id this is a plain registration with no editor checks.
@@ -425,7 +451,7 @@ namespace BigPlatformLauncher.Services
                 var normalizedSessionId = NormalizeEditorSessionId(editorSessionId);
                 var sessionKey = EditorSessionKey(configuration.Id, processId, normalizedSessionId);
                 if ((_sealedEditorSessions == null || !_sealedEditorSessions.Contains(sessionKey))
-                    && IsUnityEditorSessionProcess(Process.GetProcessById(processId), processId))
+                    && IsUnityEditorSessionProcess(processId))
                 {
                     var program = Register(configuration, processId, ready);
                     program.EditorSessionId = normalizedSessionId;
@@ -446,7 +472,7 @@ namespace BigPlatformLauncher.Services
                 ManagedProgram program;
                 if (string.IsNullOrEmpty(appId) || processId <= 0 || string.IsNullOrEmpty(editorSessionId)
                     || !_programs.TryGetValue(appId, out program)
-                    || !IsUnityEditorSessionProcess(Process.GetProcessById(processId), processId))
+                    || !IsUnityEditorSessionProcess(processId))
                 {
                     return false;
                 }
@@ -455,10 +481,12 @@ namespace BigPlatformLauncher.Services
                 SealEditorSession(EditorSessionKey(appId, processId, normalizedSessionId));
 
                 // Only the currently bound session of this same process is cleared; its exit
-                // handler is removed first so a later exit does not report a crash.
+                // handler is removed and its process object released, so a later exit does not
+                // report a crash.
                 if (IsSameProcess(program.Process, processId) && program.EditorSessionId == normalizedSessionId && program.RegisteredExitHandler != null)
                 {
                     program.Process.Exited -= program.RegisteredExitHandler;
+                    program.Process.Dispose();
                     program.RegisteredExitHandler = null;
                     program.Process = null;
                     program.IsReady = false;
