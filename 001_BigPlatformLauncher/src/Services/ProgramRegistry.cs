@@ -282,7 +282,10 @@ namespace BigPlatformLauncher.Services
 
                     // Every other process object of the scan is released; AttachProcess keeps or
                     // releases the attached one.
-                    foreach (var process in processes) if (process != attached) process.Dispose();
+                    foreach (var process in processes)
+                    {
+                        if (!ReferenceEquals(process, attached)) process.Dispose();
+                    }
                 }
                 catch (Exception ex)
                 {
