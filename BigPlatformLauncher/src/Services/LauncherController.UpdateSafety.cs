@@ -36,7 +36,7 @@ namespace BigPlatformLauncher.Services
         /// Every route passes through LaunchUpdateGate, which receives this controller, before any
         /// switch runs.
         /// </summary>
-        private Task ExecuteRouteCoreAsync(RouteConfiguration route)
+        private Task ExecuteRouteAsync(RouteConfiguration route)
         {
             return LaunchUpdateGate.ExecuteRouteAsync(this, route);
         }

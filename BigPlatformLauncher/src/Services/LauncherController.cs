@@ -182,7 +182,7 @@ namespace BigPlatformLauncher.Services
 
             try
             {
-                await ExecuteRouteCoreAsync(route);
+                await ExecuteRouteAsync(route);
             }
             finally
             {
@@ -480,7 +480,7 @@ namespace BigPlatformLauncher.Services
             {
                 try
                 {
-                    await ExecuteRouteCoreAsync(route);
+                    await ExecuteRouteAsync(route);
                 }
                 finally
                 {
@@ -582,7 +582,7 @@ namespace BigPlatformLauncher.Services
         /// On any failure, a target this method started is killed and the source is restored; the
         /// exception is logged and shown, never rethrown.
         /// </summary>
-        internal async Task ExecuteRouteCoreCoreAsync(RouteConfiguration route)
+        internal async Task ExecuteRouteCoreAsync(RouteConfiguration route)
         {
             // Captured once so that every step of this switch uses the same configuration.
             RootConfiguration configuration = GetConfiguration();

@@ -37,7 +37,7 @@ namespace BigPlatformLauncher.Updater
         {
             if (await PassUpdateGateAsync(controller, route.TargetAppId))
             {
-                await controller.ExecuteRouteCoreCoreAsync(route);
+                await controller.ExecuteRouteCoreAsync(route);
             }
         }
 
