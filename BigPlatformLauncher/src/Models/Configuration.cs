@@ -46,12 +46,6 @@ namespace BigPlatformLauncher.Models
 
     public sealed class IpcMessage
     {
-        /// <summary>
-        /// A backing field instead of an auto-property; the serializer still reads and writes it
-        /// through the public property.
-        /// </summary>
-        private string _editorSessionId;
-
         public string Type { get; set; }
         public string RequestId { get; set; }
         public string AppId { get; set; }
@@ -61,7 +55,7 @@ namespace BigPlatformLauncher.Models
         /// process.
         /// </summary>
         public int ProcessId { get; set; }
-        public string EditorSessionId { get { return _editorSessionId; } set { _editorSessionId = value; } }
+        public string EditorSessionId { get; set; }
     }
 
     public sealed class IpcResponse
