@@ -84,7 +84,6 @@ namespace BigPlatformLauncher.Services
                     // cancellation during the delay ends the loop with an exception.
                     await Task.Delay(500, cancellationToken).ConfigureAwait(false);
                 }
-                server = null;
             }
         }
 
