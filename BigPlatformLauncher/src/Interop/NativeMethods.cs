@@ -140,7 +140,6 @@ namespace BigPlatformLauncher.Interop
 
                 // 允许目标进程获得前台权限，并在安全检查后最大化/置顶窗口。
                 AllowSetForegroundWindow(process.Id);
-                // The value 3 is passed on to the policy call as is.
                 BigPlatformLauncher.WindowActivation.WindowActivationPolicy.ShowProcessWindow(windowHandle, 3, process);
 
                 var foreground = GetForegroundWindow();
